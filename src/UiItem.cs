@@ -1,0 +1,19 @@
+using BepInEx;
+using HarmonyLib;
+using UnityEngine;
+
+namespace ValheimRogue
+{
+    // Одна строка интерфейса.
+    public class UiItem
+    {
+        /// <summary>
+        /// Plain data holder; every field stays null or zero until assigned.
+        /// </summary>
+        public UiKind Kind;
+        public string Text;
+        public string Right;
+        public float Frac;
+        public string Id;
+    }
+}
