@@ -3,6 +3,29 @@ using UnityEngine;
 
 namespace ValheimRogue
 {
+    /// <summary>
+    /// Shared state of the collect-quest patches: whether the local player is dropping an item
+    /// right now, and what a pickup looked like before it ran.
+    /// </summary>
+    public static class CollectTracker
+    {
+        /// <summary>
+        /// True only while the local player's Humanoid.DropItem runs. PlayerDropPatch sets it.
+        /// </summary>
+        public static bool PlayerDropping;
+
+        /// <summary>
+        /// Passed from PickupCountPatch's prefix to its postfix.
+        /// </summary>
+        public class PickState
+        {
+            public ItemDrop Drop;
+            public string Name;
+            public int Before;
+            public bool Flagged;
+        }
+    }
+
     [HarmonyPatch(typeof(ItemDrop), nameof(ItemDrop.DropItem))]
     public static class MarkDroppedPatch
     {

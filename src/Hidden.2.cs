@@ -19,7 +19,7 @@ namespace ValheimRogue
         /// Weighted true, weights are relative shares (40/40/20 gives 40%, 40% and 20%). A non-null
         /// Prizes array switches the def to a fixed one-time grant.
         /// </summary>
-        public static readonly HiddenDef[] All = new HiddenDef[]
+        public static readonly List<HiddenDef> All = new List<HiddenDef>
         {
             new HiddenDef { Id = "serpent", TriggerPrefab = "Serpent", QuestText = "Убейте морского змея", EndBiome = 6, Weighted = false,
                 Unlock = new HiddenReward { Prefab = "SerpentStew", Label = "Рагу из змея" }, UnlockCount = 5,

@@ -127,6 +127,7 @@ namespace ValheimRogue
             var player = Player.m_localPlayer;
             if (__instance == player)
             {
+                RunSave.OnDeath();
                 return;
             }
             if (__instance.IsPlayer())

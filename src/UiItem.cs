@@ -4,6 +4,22 @@ using UnityEngine;
 
 namespace ValheimRogue
 {
+    /// <summary>
+    /// How UiKit lays out and draws one UiItem.
+    /// </summary>
+    public enum UiKind
+    {
+        Heading,
+        HeadingLeft,
+        Text,
+        Small,
+        Bar,
+        Line,
+        Gap,
+        Row,
+        Toggle
+    }
+
     // Одна строка интерфейса.
     public class UiItem
     {
