@@ -178,6 +178,15 @@ namespace PluginTests
             return c;
         }
 
+        /// <summary>Kills the bosses of the biomes before the given one, as a run gets there.</summary>
+        public void ReachBiome(int index)
+        {
+            while (Meta.CurrentBiomeIndex < index) Kill(Meta.CurrentBiome.BossPrefab);
+            Step();
+        }
+
+        public QuestState Quest(string text) { return Quests.Active.Find(q => q.Text == text); }
+
         /// <summary>A ground stack of the item next to the player.</summary>
         public GameObject Ground(string prefab, int stack)
         {
