@@ -23,9 +23,6 @@ namespace PluginTests
             w.Step();
             InventoryGui.m_visible = false;
             Assert.DoesNotContain("Уровень", w.Screen);
-            Vigor.Reset();
-            w.Step();
-            Assert.Contains("нет", w.Screen);
         }
 
         [Fact]

@@ -37,6 +37,7 @@ namespace PluginTests
             UnityEngine.Random.InitState(seed);
             Paths.ConfigPath = config ?? NewFolder();
             Directory.CreateDirectory(Paths.ConfigPath);
+            Meta.Data = new MetaData();
             Heightmap.m_biome = Heightmap.Biome.Meadows;
             Menu.m_visible = InventoryGui.m_visible = global::Console.m_visible = false;
 
@@ -181,7 +182,17 @@ namespace PluginTests
         /// <summary>Kills the bosses of the biomes before the given one, as a run gets there.</summary>
         public void ReachBiome(int index)
         {
-            while (Meta.CurrentBiomeIndex < index) Kill(Meta.CurrentBiome.BossPrefab);
+            while (Meta.CurrentBiomeIndex < index)
+            {
+                Kill(Meta.CurrentBiome.BossPrefab);
+                Settle();
+            }
+        }
+
+        /// <summary>Picks the first option of every open choice, so that the game runs on.</summary>
+        public void Settle()
+        {
+            while (ChoiceQueue.Current != null) Choose(1);
             Step();
         }
 
