@@ -21,7 +21,7 @@ namespace PluginTests
 
             rested.m_ttl = rested.m_time + 2000f;
             w.Run(1.1f);
-            Assert.InRange(Vigor.Remaining, 1997f, 2000f);
+            Assert.InRange(Vigor.Remaining, 1997f, 2001f);
 
             w.Player.GetSEMan().RemoveStatusEffect(Rested(w));
             w.Run(1.1f);

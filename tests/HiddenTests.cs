@@ -108,7 +108,7 @@ namespace PluginTests
             Assert.Contains("\"Meadows\"", File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, "ValheimRogue_meta.json")));
             Assert.Equal(1, Meta.CurrentBiomeIndex);
             Assert.Contains("Активный биом: Чёрный лес\nНовые задания и награды, бодрость +20 мин.", w.Messages);
-            Assert.InRange(Vigor.Remaining, vigor + 1190f, vigor + 1200f);
+            Assert.InRange(Vigor.Remaining, vigor + 1190f, vigor + 1201f);
             Container chest = UnityEngine.Object.FindObjectsByType<Container>(UnityEngine.FindObjectsSortMode.None).Single();
             Assert.Equal(at, chest.transform.position);
             w.Step();

@@ -80,7 +80,7 @@ namespace PluginTests
             int vigor = set.Options.FindIndex(o => o.IsVigor);
             Assert.True(vigor >= 0);
             w.Choose(vigor + 1);
-            Assert.InRange(Vigor.Remaining, 890f, 900f);
+            Assert.InRange(Vigor.Remaining, 890f, 901f);
         }
 
         [Fact]

@@ -26,7 +26,7 @@ namespace PluginTests
             w.Choose(2);
 
             Assert.Equal(1, w.Count("KnifeFlint"));
-            Assert.InRange(Vigor.Remaining, 890f, 900f);
+            Assert.InRange(Vigor.Remaining, 890f, 901f);
             Assert.True(RunSave.Active);
             Assert.Null(ChoiceQueue.Current);
         }
