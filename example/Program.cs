@@ -1,6 +1,6 @@
 // The host's part, as the game would do it: a world with a few item and creature prefabs, the
 // plugin loaded into it, a player who steps forward, picks a starting weapon and kills a few
-// boars. The player's messages and the HUD's labels are printed; then the game quits.
+// boars, which levels up and finishes a quest. The player's messages and the HUD's labels are printed; then the game quits.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -8,7 +8,10 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
 
+UnityEngine.Random.InitState(1);
+// A fresh config folder, so the run starts anew rather than resuming the last one.
 Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "rogue-example");
+if (Directory.Exists(Paths.ConfigPath)) Directory.Delete(Paths.ConfigPath, true);
 Directory.CreateDirectory(Paths.ConfigPath);
 
 var world = new GameObject("World");
@@ -42,7 +45,7 @@ Print("Экран выбора", GUI.Labels);
 Input.Press(KeyCode.Alpha1);
 EngineLoop.Step();
 
-for (int i = 0; i < 4; i++)
+for (int i = 0; i < 8; i++)
 {
     Character target = UnityEngine.Object.Instantiate(boar, player.transform.position + player.transform.forward * 3f, Quaternion.identity).GetComponent<Character>();
     target.Damage(new HitData { m_damage = new HitData.DamageTypes { m_slash = 50f }, m_attacker = player });

@@ -60,6 +60,32 @@ namespace PluginTests
         }
 
         [Fact]
+        public void HiddenRewardRulesPityWeightedPicksAndIndependentRolls()
+        {
+            using var w = new World();
+            w.StartRun();
+            HiddenDef fenring = Hidden.FindById("fenring");
+            Hidden.Got.Add("miss:fenring:2");
+            Assert.DoesNotContain("(вещь не выпала)", Hidden.GiveReward(fenring, w.Player));
+            Assert.DoesNotContain(Hidden.Got, g => g.StartsWith("miss:fenring:"));
+            int misses = 0;
+            while (Hidden.Remaining(fenring).Count > 0)
+            {
+                misses = Hidden.GiveReward(fenring, w.Player).EndsWith("(вещь не выпала)") ? misses + 1 : 0;
+                Assert.InRange(misses, 0, 2);
+            }
+            Assert.Equal(3, w.Count("HelmetFenring") + w.Count("ArmorFenringChest") + w.Count("ArmorFenringLegs"));
+            Assert.Equal("нет", Hidden.GiveReward(fenring, w.Player));
+            Assert.True(Hidden.Exhausted(fenring));
+
+            HiddenDef bear = Hidden.FindById("bear_claws");
+            for (int i = 0; i < 30 && w.Count("FistBjornClaw") == 0; i++) Hidden.GiveReward(bear, w.Player);
+            Assert.Equal(1, w.Count("FistBjornClaw"));
+            Assert.True(w.Count("CookedBjornMeat") % 3 == 0 && w.Count("CookedBjornMeat") > 0);
+            Assert.True(Hidden.Exhausted(bear));
+        }
+
+        [Fact]
         public void TheMagicPathGivesMageArmorAndDishesThenTheMagicBuffAndTheRaven()
         {
             using var w = new World();

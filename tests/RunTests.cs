@@ -94,6 +94,29 @@ namespace PluginTests
         }
 
         [Fact]
+        public void RestoreRulesClampTheLevelXpBiomeAndBuffsAndRebuildPendingChoices()
+        {
+            string config = World.NewFolder();
+            Directory.CreateDirectory(config);
+            File.WriteAllText(Path.Combine(config, "ValheimRogue_run_42_World.json"),
+                "{\"Level\": 0, \"Xp\": -5, \"Biome\": 9, \"BuffIds\": [\"vampire\", \"old\", \"armor\"], \"BuffCounts\": [9, 3]," +
+                " \"QuestLines\": [\"kill|Troll|Убейте тролля\\t0\\t1\\t0\\tУбейте тролля\", \"kill|Nobody|?\\t1\\t2\\t0\\t?\", \"broken\"]," +
+                " \"PendingChoices\": [\"Уровень 3: выберите усиление\", \"Награда за задание: выберите улучшение#v\", \"Выберите стартовое оружие\"]}");
+            using var w = new World(config: config);
+            Assert.Equal(1, RoguePlugin.Level);
+            Assert.Equal(0, RoguePlugin.Xp);
+            Assert.Equal(5, Meta.CurrentBiomeIndex);
+            Assert.Equal(5, Buffs.Stacks("vampire"));
+            Assert.Equal(3, Buffs.Stacks("old"));
+            Assert.Equal(0, Buffs.Stacks("armor"));
+            Assert.Equal("Убейте тролля", Quests.Active.Single().Text);
+            Assert.Contains("задание из сохранения не найдено: kill|Nobody|?", w.Log);
+            Assert.Equal(new[] { "Уровень 3: выберите усиление", "Награда за задание: выберите улучшение", "Выберите стартовое оружие" },
+                ChoiceQueue.Pending.Select(c => c.Title));
+            Assert.Contains(ChoiceQueue.Pending[1].Options, o => o.IsVigor);
+        }
+
+        [Fact]
         public void TheLocalPlayersDeathDeletesTheSaveAndTheNextSpawnStartsANewRun()
         {
             using var w = new World();
