@@ -49,9 +49,7 @@ namespace PluginTests
             using var w = new World();
             w.StartRun();
             w.Walk(1f);
-            Vector3 from = w.Player.transform.position;
-            w.Walk(1f);
-            float plain = Vector3.Distance(from, w.Player.transform.position);
+            float plain = w.Walked(1f);
 
             Buffs.Active["stam_attack"] = 10;
             Buffs.Active["stam_run"] = 20;
@@ -80,9 +78,7 @@ namespace PluginTests
             w.Player.UseItem(w.Player.GetInventory(), shield, false);
             Assert.Equal(22f, shield.GetBlockPower(1f), 3);
 
-            from = w.Player.transform.position;
-            w.Walk(1f);
-            Assert.Equal(plain * 1.1f, Vector3.Distance(from, w.Player.transform.position), 2);
+            Assert.Equal(plain * 1.1f, w.Walked(1f), 2);
 
             w.Player.SetHealth(50f);
             w.Kill("Boar");

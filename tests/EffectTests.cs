@@ -19,9 +19,7 @@ namespace PluginTests
             using var w = new World();
             w.StartRun();
             w.Walk(1f);
-            Vector3 from = w.Player.transform.position;
-            w.Walk(1f);
-            float plain = Vector3.Distance(from, w.Player.transform.position);
+            float plain = w.Walked(1f);
             foreach (string piece in new[] { "HelmetFenring", "ArmorFenringChest", "ArmorFenringLegs" }) Hidden.Got.Add(piece);
             w.Run(1.1f);
             Assert.False(Fx.IsUnlocked(Fx.BatsId));
@@ -32,9 +30,7 @@ namespace PluginTests
 
             Assert.Equal(85f, w.Player.GetMaxHealth(), 3);
             Assert.Equal(85f, w.Player.GetHealth(), 3);
-            from = w.Player.transform.position;
-            w.Walk(1f);
-            Assert.Equal(plain * 1.025f, Vector3.Distance(from, w.Player.transform.position), 2);
+            Assert.Equal(plain * 1.025f, w.Walked(1f), 2);
             w.Player.SetHealth(50f);
             Character boar = w.Creature("Boar", Vector3.zero);
             boar.Damage(new HitData { m_damage = new HitData.DamageTypes { m_slash = 40f }, m_attacker = w.Player, m_skill = Skills.SkillType.Swords });
@@ -50,9 +46,7 @@ namespace PluginTests
             float eitr = w.Player.GetEitr();
             w.Run(1f);
             Assert.InRange(w.Player.GetEitr(), eitr + 1.45f, eitr + 1.55f);
-            from = w.Player.transform.position;
-            w.Walk(1f);
-            Assert.Equal(plain, Vector3.Distance(from, w.Player.transform.position), 2);
+            Assert.Equal(plain, w.Walked(1f), 2);
             Character neck = w.Creature("Neck", Vector3.zero);
             neck.Damage(new HitData { m_damage = new HitData.DamageTypes { m_fire = 10f }, m_attacker = w.Player, m_skill = Skills.SkillType.ElementalMagic });
             Assert.Equal(93f, neck.GetHealth(), 3);

@@ -143,6 +143,14 @@ namespace PluginTests
             Input.Hold(KeyCode.W, false);
         }
 
+        /// <summary>How far the player gets walking for the given seconds.</summary>
+        public float Walked(float seconds)
+        {
+            Vector3 from = Player.transform.position;
+            Walk(seconds);
+            return Vector3.Distance(from, Player.transform.position);
+        }
+
         /// <summary>Waits out the first-move delay, steps forward and picks a starting weapon.</summary>
         public void StartRun(int pick = 1)
         {
