@@ -53,20 +53,30 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            T copy = Instantiate(original, (Transform)null);
-            GameObject go = copy as GameObject ?? (copy as Component)?.gameObject;
-            if (go != null) go.transform.SetPositionAndRotation(position, rotation);
-            return copy;
+            return Clone(original, null, t => t.SetPositionAndRotation(position, rotation));
         }
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
+            return Clone(original, parent, null);
+        }
+
+        /// <summary>The copy is placed before any of its components wakes, as in the engine.</summary>
+        private static T Clone<T>(T original, Transform parent, Action<Transform> place) where T : Object
+        {
             GameObject src = original as GameObject ?? (original as Component)?.gameObject;
             if (src == null) return (T)original.Copy();
             var map = new Dictionary<Object, Object>();
-            GameObject copy = GameObject.CloneTree(src, map);
-            copy.name = src.name + "(Clone)";
-            copy.transform.SetParent(parent, false);
+            GameObject copy;
+            GameObject.Building = true;
+            try
+            {
+                copy = GameObject.CloneTree(src, map);
+                copy.name = src.name + "(Clone)";
+                copy.transform.SetParent(parent, false);
+                if (place != null) place(copy.transform);
+            }
+            finally { GameObject.Building = false; }
             copy.Wake();
             return (T)map[original];
         }
@@ -156,6 +166,8 @@ namespace UnityEngine
         private bool _active = true;
         /// <summary>Set on prefabs the game registers; they stay out of the scene and its frame loop.</summary>
         internal bool Asset;
+        /// <summary>True while Instantiate builds a copy, which wakes only once it is whole and placed.</summary>
+        internal static bool Building;
 
         public GameObject() : this("New Game Object") { }
 
@@ -187,7 +199,7 @@ namespace UnityEngine
         /// <summary>Runs Awake once on every component that has become active.</summary>
         internal void Wake()
         {
-            if (!activeInHierarchy) return;
+            if (Building || !activeInHierarchy) return;
             foreach (Component c in Components.ToArray())
             {
                 if (c.Awoken || c.Destroyed) continue;

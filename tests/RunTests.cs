@@ -17,6 +17,11 @@ namespace PluginTests
             w.Run(0.6f);
             Assert.Null(ChoiceQueue.Current);
             Assert.False(RunSave.Active);
+            Input.Hold(KeyCode.W, true);
+            w.Player.transform.position += new Vector3(0f, 0f, 5f);
+            w.Step();
+            Input.Hold(KeyCode.W, false);
+            Assert.Null(ChoiceQueue.Current);
 
             w.Walk(0.1f);
             Assert.Equal("Выберите стартовое оружие", ChoiceQueue.Current.Title);
