@@ -82,7 +82,7 @@ namespace PluginTests
             Assert.True(Meta.MagicCardDone);
             RoguePlugin.AddXp(14);
             Assert.Equal(3, ChoiceQueue.Current.Options.Count);
-            Assert.Contains(ChoiceQueue.Current.Options, o => o.Name == "Крепкая кожа" || Buffs.Stacks(Buffs.Pool.First(b => b.Name == o.Name).Id) > 0);
+            Assert.Contains(ChoiceQueue.Current.Options, o => Buffs.Stacks(Buffs.Pool.First(b => b.Name == o.Name).Id) > 0);
 
             Buffs.Active["vampire"] = 5;
             Buffs.Apply("vampire");

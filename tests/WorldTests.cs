@@ -122,6 +122,7 @@ namespace PluginTests
 
             Animator animator = pet.GetComponentInChildren<Animator>();
             Assert.True(RunUntil(w, () => animator.GetBool("sit"), 40f));
+            Assert.True(pet != null);
             Assert.Single(Character.GetAllCharacters(), c => Utils.GetPrefabName(c.gameObject).StartsWith("Wolf"));
             Assert.InRange(Vector3.Distance(pet.transform.position, new Vector3(8.4f, 32.2f, 0f)), 0f, 1.3f);
             Assert.True(Vector3.Dot(pet.transform.forward, new Vector3(-1f, 0f, 0f)) > 0.95f);
