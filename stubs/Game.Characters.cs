@@ -253,7 +253,6 @@ public class Humanoid : Character
 
     public Inventory GetInventory() { return m_inventory; }
     public ItemDrop.ItemData GetRightItem() { return m_rightItem; }
-    public ItemDrop.ItemData GetLeftItem() { return m_leftItem; }
 
     /// <summary>
     /// Takes as much of the ground item as fits. True when all of it was taken and the item left

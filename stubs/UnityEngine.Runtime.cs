@@ -139,7 +139,6 @@ namespace UnityEngine
 
         public int Applied { get; private set; }
         public void SetPixel(int x, int y, Color color) { _pixels[y * width + x] = color; }
-        public Color32 GetPixel32(int x, int y) { return _pixels[y * width + x]; }
         public void SetPixels32(Color32[] colors) { Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length)); }
         public void Apply() { Applied++; }
     }
@@ -188,7 +187,6 @@ namespace UnityEngine
         public int renderQueue { get; set; } = 2000;
         public bool HasProperty(string name) { return Array.IndexOf(shader.Properties, name) >= 0; }
         public void SetFloat(string name, float value) { _floats[name] = value; }
-        public float GetFloat(string name) { return _floats.TryGetValue(name, out float v) ? v : 0f; }
     }
 
     public class Mesh : Object
@@ -209,7 +207,6 @@ namespace UnityEngine
         }
         public void MarkDynamic() { dynamic = true; }
         public void SetTriangles(int[] triangles, int submesh) { _triangles[submesh] = (int[])triangles.Clone(); }
-        public int[] GetTriangles(int submesh) { return (int[])_triangles[submesh].Clone(); }
 
         public void RecalculateNormals()
         {
@@ -291,7 +288,6 @@ namespace UnityEngine
             return true;
         }
 
-        public float length { get { return frequency > 0 ? samples / (float)frequency : 0f; } }
     }
 
     public class AudioSource : Behaviour
