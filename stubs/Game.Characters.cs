@@ -180,11 +180,14 @@ public class Character : MonoBehaviour
     /// <summary>The game sends the hit to the character's owner, which applies it in RPC_Damage.</summary>
     public void Damage(HitData hit) { RPC_Damage(0L, hit); }
 
+    /// <summary>Applies the hit; a creature hit for the first time, still unaware, takes the backstab bonus.</summary>
     public void RPC_Damage(long sender, HitData hit)
     {
         if (IsDead()) return;
+        float damage = hit.GetTotalDamage();
+        if (hit.m_backstabBonus > 1f && m_lastHit == null && !IsPlayer()) damage *= hit.m_backstabBonus;
         m_lastHit = hit;
-        m_hitPoints -= hit.GetTotalDamage();
+        m_hitPoints -= damage;
         if (m_hitPoints <= 0f) OnDeath();
     }
 

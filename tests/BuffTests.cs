@@ -32,7 +32,7 @@ namespace PluginTests
             Assert.Equal(12.705f, Dealt(w, new HitData { m_damage = new HitData.DamageTypes { m_blunt = 10f }, m_skill = Skills.SkillType.Unarmed }), 3);
             Assert.Equal(11.025f, Dealt(w, new HitData { m_damage = new HitData.DamageTypes { m_fire = 10f }, m_skill = Skills.SkillType.ElementalMagic }), 3);
             var back = new HitData { m_damage = new HitData.DamageTypes { m_chop = 10f }, m_backstabBonus = 3f };
-            Assert.Equal(10.5f, Dealt(w, back), 3);
+            Assert.Equal(10.5f * 3.3f, Dealt(w, back), 3);
             Assert.Equal(3.3f, back.m_backstabBonus, 3);
 
             Character boar = w.Creature("Boar", Vector3.zero);
