@@ -311,6 +311,7 @@ public class Player : Humanoid
     protected float m_eitr;
     protected float m_maxEitr;
     protected float m_lookYaw;
+    protected float m_foodUpdateTimer;
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
@@ -378,10 +379,15 @@ public class Player : Humanoid
             if (Input.GetKeyDown(KeyCode.Alpha1 + i)) UseHotbarItem(i + 1);
     }
 
-    /// <summary>Food eitr and its regeneration, then WASD movement for the local player.</summary>
+    /// <summary>Food eitr once a second and its regeneration, then WASD movement for the local player.</summary>
     protected override void FixedUpdate()
     {
-        SetMaxEitr(m_baseEitr, false);
+        m_foodUpdateTimer += Time.deltaTime;
+        if (m_foodUpdateTimer >= 1f)
+        {
+            m_foodUpdateTimer -= 1f;
+            SetMaxEitr(m_baseEitr, false);
+        }
         float regen = m_eitrRegen;
         m_seman.ModifyEitrRegen(ref regen);
         m_eitr = Mathf.Min(m_maxEitr, m_eitr + regen * Time.deltaTime);

@@ -38,11 +38,11 @@ namespace PluginTests
             boar.Damage(new HitData { m_damage = new HitData.DamageTypes { m_pierce = 40f }, m_attacker = w.Player, m_skill = Skills.SkillType.Bows });
             Assert.Equal(50.8f, w.Player.GetHealth(), 3);
 
-            w.Player.m_baseEitr = 100f;
+            w.Player.m_baseEitr = 60f;
             Fx.Grant(Fx.RavenId, w.Player, true);
-            w.Run(1f);
+            w.Run(8f);
             Assert.False(Fx.Active(Fx.BatsId));
-            Assert.Equal(150f, w.Player.GetMaxEitr(), 3);
+            Assert.Equal(110f, w.Player.GetMaxEitr(), 3);
             float eitr = w.Player.GetEitr();
             w.Run(1f);
             Assert.InRange(w.Player.GetEitr(), eitr + 1.45f, eitr + 1.55f);
@@ -50,6 +50,14 @@ namespace PluginTests
             Character neck = w.Creature("Neck", Vector3.zero);
             neck.Damage(new HitData { m_damage = new HitData.DamageTypes { m_fire = 10f }, m_attacker = w.Player, m_skill = Skills.SkillType.ElementalMagic });
             Assert.Equal(93f, neck.GetHealth(), 3);
+
+            eitr = w.Player.GetEitr();
+            w.Press(KeyCode.B);
+            w.Press(KeyCode.Alpha2);
+            w.Run(1.1f);
+            Assert.False(Fx.Active(Fx.RavenId));
+            Assert.Equal(60f, w.Player.GetMaxEitr(), 3);
+            Assert.InRange(w.Player.GetEitr(), eitr, eitr + 1.2f);
         }
 
         [Fact]
