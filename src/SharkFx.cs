@@ -524,6 +524,7 @@ namespace ValheimRogue
                 StartLeave();
                 target = _flat;
             }
+            _lastFlat = _flat;
             _flat = target;
 
             // The fin is out at -0.7 and hidden at -1.7 below the water.
@@ -536,7 +537,6 @@ namespace ValheimRogue
             dir.y = 0f;
             // With no movement this frame it keeps facing along the ship.
             Vector3 heading = dir.sqrMagnitude > 1e-6f ? dir.normalized : fwd;
-            _lastFlat = _flat;
             Quaternion want = Quaternion.LookRotation(heading, Vector3.up);
             _rot = Quaternion.Slerp(_rot, want,
                 1f - Mathf.Exp(-dt * (_state == St.Leave ? 1.5f : 3f)));

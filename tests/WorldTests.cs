@@ -56,12 +56,12 @@ namespace PluginTests
         }
 
         [Fact]
-        public void ASharkComesAtNightCirclesTheShipAndBitesASwimmer()
+        public void ASharkComesAtNightCirclesTheShipBitesASwimmerAndLeavesByDay()
         {
             using var w = new World();
             w.StartRun();
             w.Env.m_night = true;
-            Sail(w, Ship.Speed.Half, 2f);
+            Ship ship = Sail(w, Ship.Speed.Half, 2f);
             Assert.True(RunUntil(w, () => SharkFx.Active, 1200f));
             Assert.True(RunUntil(w, () => Vector3.Distance(Where("BioShark"), Vector3.zero) < 20f, 60f));
 
@@ -71,6 +71,16 @@ namespace PluginTests
             Assert.True(RunUntil(w, () => w.Player.GetHealth() < 100f, 30f));
             Assert.True(w.Player.IsSwimming());
             Assert.Equal(80f, w.Player.GetHealth());
+
+            // Back on board by day it leaves, keeping its speed as it turns away.
+            w.Player.m_standingOnShip = ship;
+            w.Player.transform.position = new Vector3(0f, 31f, 0f);
+            w.Env.m_night = false;
+            w.Run(8f, 0.1f);
+            shark = Where("BioShark");
+            w.Run(2f, 0.1f);
+            Vector3 moved = Where("BioShark") - shark;
+            Assert.InRange(new Vector2(moved.x, moved.z).magnitude, 5f, 24f);
         }
 
         [Fact]
