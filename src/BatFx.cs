@@ -100,6 +100,9 @@ namespace ValheimRogue
                 else if (b.St == State.Carry)
                     b.St = State.Returning;
             }
+            // Released bats return; resetting to outside lets the next Tick send them off again
+            // when the player is under cover.
+            if (!on) _wasInside = false;
         }
 
         public static void Burst()
