@@ -192,7 +192,7 @@ public static class EffectStats
     private static readonly MethodInfo MaxEitrMethod = AccessTools.Method(typeof(Player), "GetMaxEitr");
     private static readonly MethodInfo GetEitrMethod = AccessTools.Method(typeof(Player), "GetEitr");
     private static readonly FieldInfo MaxEitrField = AccessTools.Field(typeof(Player), "m_maxEitr");
-    private static float _appliedBonus;
+    public static float AppliedEitrBonus;
     private static bool _loggedInfo;
     private static bool _loggedFallback;
 
@@ -235,13 +235,14 @@ public static class EffectStats
             if (MaxEitrField != null && EitrSetHooked)
             {
                 float need = Raven ? RavenEitrBonus : 0f;
-                if (!Mathf.Approximately(need, _appliedBonus))
+                if (!Mathf.Approximately(need, AppliedEitrBonus))
                 {
                     // The field is shifted by the change in bonus, not by the bonus itself. For
                     // example, with the field at 100 and nothing applied, enabling Raven makes it
-                    // 150. Disabling it later makes it 100 again, never below 0.
-                    MaxEitrField.SetValue(lp, Mathf.Max(0f, (float)MaxEitrField.GetValue(lp) + need - _appliedBonus));
-                    _appliedBonus = need;
+                    // 150. Disabling it later makes it 100 again, never below 0. SetMaxEitr
+                    // records what its own call applied, so a reset in between is not shifted twice.
+                    MaxEitrField.SetValue(lp, Mathf.Max(0f, (float)MaxEitrField.GetValue(lp) + need - AppliedEitrBonus));
+                    AppliedEitrBonus = need;
                 }
             }
 
@@ -331,6 +332,7 @@ public static class RavenSetMaxEitrPatch
 
     private static void Prefix(Player __instance, ref float __0)
     {
+        if (__instance == Player.m_localPlayer) EffectStats.AppliedEitrBonus = EffectStats.Raven ? EffectStats.RavenEitrBonus : 0f;
         if (!EffectStats.Raven) return;
         if (__instance != Player.m_localPlayer) return;
         __0 += EffectStats.RavenEitrBonus;
