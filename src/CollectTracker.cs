@@ -72,14 +72,13 @@ namespace ValheimRogue
         private static void Postfix(bool __result, CollectTracker.PickState __state)
         {
             if (__state == null || __state.Flagged) return;
-            int after;
+            int taken;
             // True means the whole stack was taken; false may still mean part was taken, so the
             // amount left behind is subtracted, e.g. 50 before and 20 left gives 30.
             if (__result)
-                after = __state.Before;
+                taken = __state.Before;
             else
-                after = __state.Drop != null && __state.Drop.m_itemData != null ? __state.Before - __state.Drop.m_itemData.m_stack : 0;
-            int taken = after;
+                taken = __state.Drop != null && __state.Drop.m_itemData != null ? __state.Before - __state.Drop.m_itemData.m_stack : 0;
             if (taken > 0) Quests.OnPickup(__state.Name, taken);
         }
     }

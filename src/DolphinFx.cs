@@ -494,8 +494,7 @@ namespace ValheimRogue
 
                 Vector3 formation = shipPos + right * (d.SlotX + Mathf.Sin(t * 0.6f + d.Phase) * 1.2f)
                                             + fwd * (d.SlotZ + Mathf.Sin(t * 0.35f + d.Phase * 2f) * 2f);
-                float wlW = WaterY(new Vector3(d.Flat.x, 30f, d.Flat.z));
-                float level = wlW;
+                float level = WaterY(new Vector3(d.Flat.x, 30f, d.Flat.z));
                 float vert = 0f, vy = 0f;
 
                 if (d.State == St.Approach)

@@ -147,8 +147,7 @@ namespace ValheimRogue
                 Quests.Active.RemoveAt(i);
             }
             if (s == null || added) return;
-            QuestState nq = new QuestState { Def = s.Quest, Count = s.Count, Text = s.Text };
-            Quests.Active.Add(nq);
+            Quests.Active.Add(new QuestState { Def = s.Quest, Count = s.Count, Text = s.Text });
         }
 
         /// <summary>
