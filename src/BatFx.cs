@@ -90,7 +90,7 @@ namespace ValheimRogue
                     if (b.St == State.Away)
                     {
                         float ang = Random.value * Mathf.PI * 2f;
-                        b.Pos = (lp != null ? (Vector3)lp.transform.position : b.Pos) +
+                        b.Pos = (lp != null ? lp.transform.position : b.Pos) +
                                 new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang)) * 6f + Vector3.up * 6f;
                         b.Go.SetActive(true);
                         b.Go.transform.position = b.Pos;

@@ -213,8 +213,8 @@ namespace ValheimRogue
                 }
                 // The check compares references, so only items in the local player's hands are
                 // boosted.
-                bool held = LeftItem.GetValue(p) == (object)__instance
-                    || RightItem.GetValue(p) == (object)__instance;
+                bool held = LeftItem.GetValue(p) == __instance
+                    || RightItem.GetValue(p) == __instance;
                 if (!held)
                 {
                     return;

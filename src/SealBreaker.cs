@@ -34,7 +34,7 @@ namespace ValheimRogue
                 // Takes exactly nine; with 11 fragments, 2 remain.
                 inv.RemoveItem(fragName, Needed);
                 Meta.GiveItem(lp, KeyPrefab, 1);
-                ((Character)lp).Message(MessageHud.MessageType.Center, "Фрагменты собраны в разрушитель печатей", 0, null);
+                lp.Message(MessageHud.MessageType.Center, "Фрагменты собраны в разрушитель печатей", 0, null);
                 // Saves at once so the combined key persists without waiting for an autosave.
                 RunSave.Save();
             } catch (System.Exception ex) { if (!_warned) { _warned = true; Debug.LogWarning("ValheimRogue: разрушитель печатей: " + ex.Message); } }
