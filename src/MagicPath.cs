@@ -86,7 +86,7 @@ namespace ValheimRogue
         /// </summary>
         private static bool Available()
         {
-            return Meta.CurrentBiomeIndex == 5 && !Meta.PathMagicDone;
+            return Meta.CurrentBiomeIndex == BiomeData.MistlandsBiome && !Meta.PathMagicDone;
         }
 
         public static MagicStage Current()

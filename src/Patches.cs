@@ -30,20 +30,20 @@ namespace ValheimRogue
                 // Type bonuses scale one component, then mAll scales every component, so they
                 // multiply. Example: 10 pierce and 10 all_dmg stacks give pierce damage a factor
                 // of 1.1 * 1.05 = 1.155.
-                hit.m_damage.m_pierce *= 1f + 0.01f * Buffs.Stacks("pierce");
-                hit.m_damage.m_slash *= 1f + 0.01f * Buffs.Stacks("slash");
-                hit.m_damage.m_blunt *= 1f + 0.01f * Buffs.Stacks("blunt");
+                hit.m_damage.m_pierce *= 1f + Buffs.Step * Buffs.Stacks("pierce");
+                hit.m_damage.m_slash *= 1f + Buffs.Step * Buffs.Stacks("slash");
+                hit.m_damage.m_blunt *= 1f + Buffs.Step * Buffs.Stacks("blunt");
 
                 // по скиллу удара: лук/арбалет, перчатки, магия
                 string skill = hit.m_skill.ToString();
                 float mType = 1f;
                 if (skill == "Bows" || skill == "Crossbows")
                 {
-                    mType += 0.01f * Buffs.Stacks("ranged");
+                    mType += Buffs.Step * Buffs.Stacks("ranged");
                 }
                 else if (skill == "Unarmed")
                 {
-                    mType += 0.01f * Buffs.Stacks("fists");
+                    mType += Buffs.Step * Buffs.Stacks("fists");
                 }
                 else if (skill == "ElementalMagic" || skill == "BloodMagic")
                 {
@@ -58,7 +58,7 @@ namespace ValheimRogue
                 if (EffectStats.Raven && EffectStats.IsMagic(hit))
                 {
                     // Magic hits are cut to 70% on top of any magic bonus.
-                    mAll *= 0.7f;
+                    mAll *= EffectStats.RavenMagicDamage;
                 }
 
                 // удар в спину: усиливается только бонус бэкстаба.
@@ -67,7 +67,7 @@ namespace ValheimRogue
                 // bonus with 10 stacks becomes 3.3x.
                 if (back > 0 && hit.m_backstabBonus > 1f)
                 {
-                    hit.m_backstabBonus *= 1f + 0.01f * back;
+                    hit.m_backstabBonus *= 1f + Buffs.Step * back;
                 }
 
                 if (mAll != 1f)
@@ -117,7 +117,7 @@ namespace ValheimRogue
                 return;
             }
             // The factor is clamped at 0. At the default Max of 30 the cost drops at most to 70%.
-            value *= Mathf.Max(0f, 1f - 0.01f * stacks);
+            value *= Mathf.Max(0f, 1f - Buffs.Step * stacks);
         }
     }
 
@@ -219,7 +219,7 @@ namespace ValheimRogue
                 {
                     return;
                 }
-                __result *= 1f + 0.01f * stacks;
+                __result *= 1f + Buffs.Step * stacks;
             }
             catch
             {
@@ -282,7 +282,7 @@ namespace ValheimRogue
             }
             if (bat)
             {
-                __0 *= 1.025f;
+                __0 *= EffectStats.BatSpeed;
             }
         }
     }

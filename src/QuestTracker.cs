@@ -606,7 +606,7 @@ namespace ValheimRogue
             {
                 int prev;
                 _bonus.TryGetValue(q.Def, out prev);
-                _bonus[q.Def] = prev + 1;
+                _bonus[q.Def] = prev + KillGrowth;
             }
             Player player = Player.m_localPlayer;
             if (player == null)
@@ -628,7 +628,7 @@ namespace ValheimRogue
             {
                 return QueueRewardChoice(wantVigor);
             }
-            if (rareQuest && Random.value < 0.5f)
+            if (rareQuest && Random.value < SpecialChance)
             {
                 List<EquipDef> capes = Equipment.CapesNotOwned(p);
                 List<EquipDef> trinkets = Equipment.TrinketsNotOwned(p);

@@ -126,7 +126,7 @@ namespace ValheimRogue
             // values.
             RoguePlugin.Level = Mathf.Max(1, d.Level); RoguePlugin.Xp = Mathf.Max(0,d.Xp);
             // The biome index is forced into 0..5.
-            Meta.CurrentBiomeIndex = Mathf.Clamp(d.Biome, 0, 5);     // биом восстанавливается из сохранения
+            Meta.CurrentBiomeIndex = Mathf.Clamp(d.Biome, 0, Meta.MaxBiome);     // биом восстанавливается из сохранения
             Meta.Finished = d.Finished; Meta.PathMagicDone = d.PathMagicDone; Meta.MagicCardDone = d.MagicCardDone;
             // Pairs only up to the shorter list. Known buffs are capped at their Max; ids with no
             // definition keep their stored count.
