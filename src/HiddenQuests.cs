@@ -199,14 +199,14 @@ namespace ValheimRogue
                 // The done marker is written before granting, so Exhausted holds from here on
                 // regardless of whether the items fit.
                 Got.Add("done:" + d.Id);
-                var parts0 = new List<string>();
+                var prizeNames = new List<string>();
                 foreach (HiddenReward r in d.Prizes)
                 {
                     Meta.GiveItem(p, r.Prefab, r.Count);
                     Equipment.MarkGranted(r.Prefab);
-                    parts0.Add(NameOf(r.Prefab, r.Label) + (r.Count > 1 ? " x" + r.Count : ""));
+                    prizeNames.Add(NameOf(r.Prefab, r.Label) + (r.Count > 1 ? " x" + r.Count : ""));
                 }
-                return string.Join(" и ", parts0.ToArray());
+                return string.Join(" и ", prizeNames.ToArray());
             }
             List<HiddenReward> avail = Remaining(d);
             // Pity gate, example fenring: PieceChance 0.6, PityAfter 2. Each roll misses with

@@ -377,12 +377,12 @@ namespace ValheimRogue
                     Debug.Log("ValheimRogue: питомец, Animator не найден");
                     return;
                 }
-                var sb = new List<string>();
+                var names = new List<string>();
                 foreach (var p in an.parameters)
                 {
-                    sb.Add(p.name + ":" + p.type.ToString());
+                    names.Add(p.name + ":" + p.type.ToString());
                 }
-                Debug.Log("ValheimRogue: питомец, параметры анимации: " + string.Join(", ", sb.ToArray()));
+                Debug.Log("ValheimRogue: питомец, параметры анимации: " + string.Join(", ", names.ToArray()));
             }
             catch { }
         }

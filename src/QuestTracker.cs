@@ -584,16 +584,16 @@ namespace ValheimRogue
             }
             if (q.Def.Hidden)
             {
-                Player hp = Player.m_localPlayer;
-                if (hp == null)
+                Player lp = Player.m_localPlayer;
+                if (lp == null)
                 {
                     return;
                 }
                 HiddenDef hd = Hidden.FindById(q.Def.HiddenId);
                 // A hidden quest whose def cannot be found still completes, but shows "нет" as the
                 // reward.
-                string hr = hd != null ? Hidden.GiveReward(hd, hp) : "нет";
-                hp.Message(MessageHud.MessageType.Center, "Скрытое задание выполнено: " + q.Text + "\nНаграда: " + hr);
+                string hiddenReward = hd != null ? Hidden.GiveReward(hd, lp) : "нет";
+                lp.Message(MessageHud.MessageType.Center, "Скрытое задание выполнено: " + q.Text + "\nНаграда: " + hiddenReward);
                 return;
             }
             // Progress bookkeeping happens even when there is no local player. Only the reward is

@@ -68,12 +68,12 @@ namespace ValheimRogue {
       {
         var rfb=prefab.GetComponent("RandomFlyingBird");
         if(rfb!=null) {
-          var tt=rfb.GetType();
-          var ff=tt.GetField("m_flyingObject"); var lf2=tt.GetField("m_landedObject");
-          var fo=ff!=null ? ff.GetValue(rfb) as GameObject : null;
-          var lo=lf2!=null ? lf2.GetValue(rfb) as GameObject : null;
-          if(fo!=null) flyingName=fo.name;
-          if(lo!=null) landedName=lo.name;
+          var birdType=rfb.GetType();
+          var flyingField=birdType.GetField("m_flyingObject"); var landedField=birdType.GetField("m_landedObject");
+          var flyingObject=flyingField!=null ? flyingField.GetValue(rfb) as GameObject : null;
+          var landedObject=landedField!=null ? landedField.GetValue(rfb) as GameObject : null;
+          if(flyingObject!=null) flyingName=flyingObject.name;
+          if(landedObject!=null) landedName=landedObject.name;
         }
       }
       _go = VisualFx.CloneKeepVisual(PrefabName);

@@ -467,16 +467,16 @@ namespace ValheimRogue
                     {
                         // Отдых: кружит вокруг игрока примерно в 4 метрах и ждёт атаку.
                         _biteCool -= dt;
-                        Vector3 toShip = _flat - pp;
-                        toShip.y = 0f;
+                        Vector3 fromPlayer = _flat - pp;
+                        fromPlayer.y = 0f;
                         // This fallback avoids normalising a zero vector when the shark sits on
                         // the player.
-                        if (toShip.sqrMagnitude < 0.01f) toShip = right;
-                        toShip.Normalize();
-                        Vector3 side = Vector3.Cross(Vector3.up, toShip) * _dir;
+                        if (fromPlayer.sqrMagnitude < 0.01f) fromPlayer = right;
+                        fromPlayer.Normalize();
+                        Vector3 side = Vector3.Cross(Vector3.up, fromPlayer) * _dir;
                         // Circles sideways at 5 m/s while the radial term holds about 4 m: at 6 m
                         // it closes at 4 m/s, and at 2 m it backs off at 4 m/s.
-                        target = _flat + (side * 5f + toShip * (4f - dist) * 2f) * dt;
+                        target = _flat + (side * 5f + fromPlayer * (4f - dist) * 2f) * dt;
                         swim = 6f;
                     }
                     else if (dist > 3.2f)
