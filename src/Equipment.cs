@@ -8,7 +8,7 @@ namespace ValheimRogue
     public static class Equipment
     {
         /// <summary>
-        /// Fixed at 3. The shown code only declares it and never reads it.
+        /// Fixed at 3. Nothing reads it.
         /// </summary>
         public const int MinOwned = 3;
 

@@ -205,7 +205,7 @@ namespace ValheimRogue {
           if(running) BeginFollow(); // игрок побежал — ворон следит с запасом
           break;
         case State.Follow: { // следит за игроком с запасом
-          StepToward(ref _pos, FollowTarget(lp, moveDir), Mathf.Max(7f, spd*ShoulderUp), dt);
+          StepToward(ref _pos, FollowTarget(lp, moveDir), Mathf.Max(7f, spd*1.4f), dt);
           // _base follows _pos so a maneuver starts from where following left off.
           _base=_pos;
           _followTime+=dt;
@@ -223,7 +223,7 @@ namespace ValheimRogue {
           if(focusStill) { BeginCircle(pp); break; }
           // _base keeps chasing the follow target, so the maneuver travels along with a running
           // player.
-          StepToward(ref _base, FollowTarget(lp, moveDir), Mathf.Max(7f, spd*ShoulderUp), dt);
+          StepToward(ref _base, FollowTarget(lp, moveDir), Mathf.Max(7f, spd*1.4f), dt);
           _manT+=dt;
           var p=Mathf.Clamp01(_manT/_manDur);
           _pos = _base + ManeuverOffset(p, moveDir, -lp.transform.right);

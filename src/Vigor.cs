@@ -10,8 +10,7 @@ namespace ValheimRogue
     public static class Vigor
     {
         /// <summary>
-        /// Also serves as seconds per minute in ExtendSeconds. For example, VigorMinutes of 5 gives
-        /// 300 s.
+        /// Vigor counts as low with fewer seconds than this left.
         /// </summary>
         public const float LowThreshold = 60f;
 
@@ -20,7 +19,7 @@ namespace ValheimRogue
         private static bool _warned;
 
         public static int Minutes => Meta.CurrentBiome.VigorMinutes;
-        public static float ExtendSeconds => Minutes * LowThreshold;
+        public static float ExtendSeconds => Minutes * 60f;
         public static float Remaining => Mathf.Max(0f, _endTime - Time.time);
         public static bool IsLow => Remaining < LowThreshold;
 
