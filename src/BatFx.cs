@@ -175,7 +175,7 @@ namespace ValheimRogue
 
         public static void Tick(Player lp)
         {
-            if (lp == null || !Fx.Active("bats"))
+            if (lp == null || !Fx.Active(Fx.BatsId))
             {
                 if (Bats.Count > 0) Clear();
                 _wasInside = false;

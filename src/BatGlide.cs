@@ -62,7 +62,7 @@ namespace ValheimRogue
             if (lp == null) return;
             try
             {
-                if (!Fx.Active("bats"))
+                if (!Fx.Active(Fx.BatsId))
                 {
                     if (Active) End(lp);
                     RemoveIcon(lp);

@@ -180,7 +180,7 @@ namespace ValheimRogue
             {
                 // Set before saving so a reload does not reopen the chain.
                 Meta.PathMagicDone = true;
-                Fx.Grant("raven", p, true);
+                Fx.Grant(Fx.RavenId, p, true);
                 p.Message(MessageHud.MessageType.Center, "Путь магии пройден\nНаграда: " + string.Join(", ", parts.ToArray()) + "\nВорон выбрал тебя, твоя мудрость вознаграждена");
             }
             else

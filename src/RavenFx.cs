@@ -156,7 +156,7 @@ namespace ValheimRogue {
 
     public static void Tick(Player lp) {
       // Turning the effect off also clears _failed, so turning it on again retries Create.
-      if(lp==null || !Fx.Active("raven")) { if(_go!=null) Clear(); _failed=false; return; }
+      if(lp==null || !Fx.Active(Fx.RavenId)) { if(_go!=null) Clear(); _failed=false; return; }
       if(_failed) return;
       if(_go==null) { Create(lp); if(_go==null) return; } // ворон не нашёлся в этом мире — больше не пробуем
       // Kept above zero because spd divides by dt, and deltaTime can be zero on a stalled frame.
